@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Text.Json;
 
 namespace RemoteEnet.Core;
 
@@ -124,6 +125,44 @@ public sealed class Announcer
     public void Stop()
     {
         try { _cts?.Cancel(); } catch { }
+    }
+
+    /// <summary>Empfängt die enet-client-Ankündigungen (Broadcast und Gruppe) bis <paramref name="ct"/>;
+    /// andere Typen (enet-relaylog) und Datagramme, die kein solches JSON sind, werden übergangen.</summary>
+    public static async Task ListenAsync(Action<AnnounceInfo> found, CancellationToken ct)
+    {
+        using var uc = new UdpClient();
+        uc.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        uc.Client.Bind(new IPEndPoint(IPAddress.Any, Port));
+        try { uc.JoinMulticastGroup(Group); } catch { /* keine Mcast-Route – Broadcast deckt ab */ }
+        while (!ct.IsCancellationRequested)
+        {
+            UdpReceiveResult r;
+            try { r = await uc.ReceiveAsync(ct); } catch (OperationCanceledException) { break; }
+            if (Parse(r.RemoteEndPoint.Address, r.Buffer) is { } info) found(info);
+        }
+    }
+
+    private static AnnounceInfo? Parse(IPAddress host, byte[] datagram)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(datagram);
+            var j = doc.RootElement;
+            if (j.GetProperty("type").GetString() != "enet-client") return null;
+            string S(string n) => j.TryGetProperty(n, out var v) ? v.GetString() ?? "" : "";
+            bool B(string n, bool d = false) => j.TryGetProperty(n, out var v) ? v.GetBoolean() : d;
+            int I(string n) => j.TryGetProperty(n, out var v) ? v.GetInt32() : 0;
+            int port = I("port");
+            return new AnnounceInfo($"{host}:{port}", host, port,
+                S("vin"), S("modell"), S("istufe"), S("istufewerk"), S("baudatum"), S("typ"),
+                B("busy"), B("relay"), S("zgw"), S("km"), S("spannung"), S("pad"), S("akku"),
+                S("name"), B("zgwconn", true), B("relaybusy"), B("flashactive"),
+                I("ratekb"), I("peakkb"), I("fwd"), I("del"),
+                S("adapter"), S("mode"), S("ident"), S("identdoip"),
+                long.TryParse(S("appbuild"), out var build) ? build : 0, B("appbeta"), S("appos"));
+        }
+        catch { return null; }
     }
 
     private static IEnumerable<(IPAddress adapter, IPAddress bcast)> BroadcastTargets()
