@@ -34,6 +34,18 @@ public class KLineTests
         Assert.Equal(new byte[] { 0x61, 0x01, 0x42 }, KLine.Read(sp, Dme, Kwp2000.ReadLocalId(0x01)));
     }
 
+    [Fact]
+    public void FtdiLatencyHandsPortToHostSetter()
+    {
+        string? port = null;
+        FtdiLatency.Setter = p => port = p;
+        FtdiLatency.TrySetLow("COM4");
+        Assert.Equal("COM4", port);
+        FtdiLatency.Setter = _ => throw new IOException("kein FTDI");
+        FtdiLatency.TrySetLow("COM4");
+        FtdiLatency.Setter = null;
+    }
+
     /// <summary>Antwort-Telegramm der DME an den Tester F1.</summary>
     static byte[] Telegram(params byte[] data)
     {
