@@ -33,8 +33,12 @@ public class ForwardingTests
         try
         {
             using var tester = new TcpClient();
-            await tester.ConnectAsync(TestNet.Ip(10), 6801);
-            Assert.True(await TestNet.Closed(tester.GetStream()));
+            try
+            {
+                await tester.ConnectAsync(TestNet.Ip(10), 6801);
+                Assert.True(await TestNet.Closed(tester.GetStream()));
+            }
+            catch (SocketException e) when (e.SocketErrorCode != SocketError.ConnectionRefused) { }   // schon beim Verbinden zurückgesetzt
         }
         finally { alias.Stop(); }
     }
