@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 
 namespace RemoteEnet.Core;
 
@@ -71,8 +70,7 @@ public sealed class ControlListener
             if (DirectLinkProtocol.TryParseHeader(line, out var ecu, out var port)) { await _direct.HandleAsync(op, ecu, port, ct); return; }
             if (HttpJoinProtocol.TryParseHeader(line, out var id)) { await _http.HandleJoinAsync(op, id, ct); return; }
             _log?.Invoke($"Steuerport: unbekannter Kopf '{line}' von {(op.Client.RemoteEndPoint as IPEndPoint)?.Address}");
-            var no = Encoding.UTF8.GetBytes(DirectLinkProtocol.Fail($"unbekannter Kopf '{line}'") + "\n");
-            await s.WriteAsync(no, 0, no.Length, ct);
+            await DirectLinkClient.WriteLine(s, DirectLinkProtocol.Fail($"unbekannter Kopf '{line}'"), ct);
         }
         catch (Exception ex) { if (!ct.IsCancellationRequested) _log?.Invoke("Steuerport: " + ex.Message); }
         op.Close();

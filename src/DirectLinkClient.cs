@@ -141,7 +141,7 @@ public sealed class DirectLinkClient
         return $"ECU {cfg.Ecu:X2}";
     }
 
-    private static async Task WriteLine(NetworkStream s, string line, CancellationToken ct)
+    internal static async Task WriteLine(NetworkStream s, string line, CancellationToken ct)
     {
         try
         {

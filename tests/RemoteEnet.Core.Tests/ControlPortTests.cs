@@ -7,12 +7,10 @@ namespace RemoteEnet.Core.Tests;
 public class ControlPortTests
 {
     const int ControlPort = 6900;
-    static readonly byte[] IpOfHu = [0x62, 0x17, 0x2A, 0x00, 169, 254, 77, 7];
-
     [Fact]
     public async Task DirectLinkReachesEcuAndLearnsItsIp()
     {
-        using var hu = TestNet.Hsfz(TestNet.Ip(7), (_, _) => IpOfHu);
+        using var hu = TestNet.Hsfz(TestNet.Ip(7), (_, _) => TestNet.IpOfHu);
         var direct = new DirectLinkClient { Relay = () => new RelayClient { EnetAddress = TestNet.Enet, ZgwAddress = TestNet.Ip(2) } };
         var control = new ControlListener(direct, new HttpBackhaul());
         Assert.True(control.Start(TestNet.Enet, ControlPort));
@@ -20,7 +18,7 @@ public class ControlPortTests
         {
             using var tunnel = await DirectLinkTunnel.OpenAsync(TestNet.Enet, ControlPort, TestNet.Ip(7), 6801, 3000, default);
             Assert.NotNull(tunnel);
-            Assert.Equal(IpOfHu, await DirectLinkTunnel.UdsAsync(tunnel.GetStream(), 0xF4, 0x63, Kwp2000.ReadDid(0x172A), 3000, default));
+            Assert.Equal(TestNet.IpOfHu, await DirectLinkTunnel.UdsAsync(tunnel.GetStream(), 0xF4, 0x63, Kwp2000.ReadDid(0x172A), 3000, default));
             Assert.True(SpinWait.SpinUntil(() => direct.Learned.Any(c => c.Ecu == 0x63 && c.Ip.Equals(TestNet.Ip(7))), 2000));
 
             Assert.Null(await DirectLinkTunnel.OpenAsync(TestNet.Enet, ControlPort, TestNet.Ip(2), 6801, 3000, default));
@@ -56,8 +54,8 @@ public class ControlPortTests
                 byte[] request = TestNet.Frame(0xF4, 0x63, [0x22, 0x17, 0x2A]);
                 await tester.GetStream().WriteAsync(request);
                 Assert.Equal(request, await TestNet.Read(ctl.GetStream(), request.Length));
-                await ctl.GetStream().WriteAsync(IpOfHu);
-                Assert.Equal(IpOfHu, await TestNet.Read(tester.GetStream(), IpOfHu.Length));
+                await ctl.GetStream().WriteAsync(TestNet.IpOfHu);
+                Assert.Equal(TestNet.IpOfHu, await TestNet.Read(tester.GetStream(), TestNet.IpOfHu.Length));
             }
             (tester, ctl) = await Open(DirectLinkProtocol.Fail("ECU nicht erreichbar"));
             using (tester) using (ctl)

@@ -4,8 +4,6 @@ namespace RemoteEnet.Core.Tests;
 
 public class DirectLinkClientTests
 {
-    static readonly byte[] IpOfHu = [0x62, 0x17, 0x2A, 0x00, 169, 254, 77, 7];
-
     readonly RelayClient _relay = new() { EnetAddress = TestNet.Enet, ZgwAddress = TestNet.Ip(2) };
     readonly List<EcuIpConfig> _reported = new();
     readonly DirectLinkClient _client;
@@ -18,7 +16,7 @@ public class DirectLinkClientTests
     [Fact]
     public void LearnActiveAsksEachEthernetEcuThroughZgw()
     {
-        using var zgw = TestNet.Hsfz(TestNet.Ip(2), (ecu, uds) => ecu == 0x63 && uds.SequenceEqual(Kwp2000.ReadDid(0x172A)) ? IpOfHu : [0x7F, 0x22, 0x31]);
+        using var zgw = TestNet.Hsfz(TestNet.Ip(2), (ecu, uds) => ecu == 0x63 && uds.SequenceEqual(Kwp2000.ReadDid(0x172A)) ? TestNet.IpOfHu : [0x7F, 0x22, 0x31]);
         Assert.Equal(1, _client.LearnActive(TestNet.Ip(2), 0xF4));
         var cfg = Assert.Single(_client.Learned);
         Assert.Equal((0x63, TestNet.Ip(7)), (cfg.Ecu, cfg.Ip));

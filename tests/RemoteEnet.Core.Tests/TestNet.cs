@@ -13,6 +13,9 @@ static class TestNet
     public static IPAddress Ip(int host) => IPAddress.Parse($"169.254.77.{host}");
     public static readonly IPAddress Enet = Ip(1);
 
+    /// <summary>Antwort der HU (0x63) auf 22 17 2A: ihre IP 169.254.77.7.</summary>
+    public static readonly byte[] IpOfHu = [0x62, 0x17, 0x2A, 0x00, 169, 254, 77, 7];
+
     /// <summary>Verbundenes TCP-Paar über Loopback: (Client-Seite, angenommene Seite).</summary>
     public static (TcpClient, TcpClient) Pair()
     {
