@@ -25,16 +25,16 @@ namespace RemoteEnet.Core
             return m;
         }
 
-        public static byte[] StartSession(byte sub = 0x89) => Req(0x10, sub);
-        public static byte[] Tester(bool respond = false) => Req(0x3E, (byte)(respond ? 0x01 : 0x02));
-        public static byte[] ReadEcuId(byte id) => Req(0x1A, id);
-        public static byte[] ReadLocalId(byte rli) => Req(0x21, rli);
-        public static byte[] ReadDid(ushort did) => Req(0x22, (byte)(did >> 8), (byte)(did & 0xFF));
+        public static byte[] StartSession(byte sub = 0x89) => Req(StartDiagnosticSession, sub);
+        public static byte[] Tester(bool respond = false) => Req(TesterPresent, (byte)(respond ? 0x01 : 0x02));
+        public static byte[] ReadEcuId(byte id) => Req(ReadEcuIdentification, id);
+        public static byte[] ReadLocalId(byte rli) => Req(ReadDataByLocalId, rli);
+        public static byte[] ReadDid(ushort did) => Req(ReadDataByIdentifier, (byte)(did >> 8), (byte)(did & 0xFF));
 
         public static bool IsNegative(byte[] resp, out byte nrc)
         {
             nrc = 0;
-            if (resp != null && resp.Length >= 3 && resp[0] == 0x7F) { nrc = resp[2]; return true; }
+            if (resp != null && resp.Length >= 3 && resp[0] == NegativeResponse) { nrc = resp[2]; return true; }
             return false;
         }
 
@@ -49,7 +49,7 @@ namespace RemoteEnet.Core
         /// <summary>VIN = 17 ASCII chars after the SID and the identification option byte.</summary>
         public static string ParseVin(byte[] resp)
         {
-            if (!TryPositive(resp, 0x1A, out var payload) || payload.Length < 18) return null;
+            if (!TryPositive(resp, ReadEcuIdentification, out var payload) || payload.Length < 18) return null;
             var s = Encoding.ASCII.GetString(payload, 1, 17).Trim('\0', ' ');
             return s.Length >= 11 ? s : null;
         }
