@@ -30,7 +30,7 @@ public sealed class ZgwAliasListener
     {
         Stop();
         _cts = new CancellationTokenSource();
-        foreach (int ports in _ports)
+        foreach (int port in _ports)
         {
             // Bind-Retry (bis ~12 s): die Alias-IP ist ggf. noch nicht verfuegbar, wenn der Listener startet.
             DateTime deadline = DateTime.UtcNow.AddMilliseconds(12000);
@@ -38,11 +38,11 @@ public sealed class ZgwAliasListener
             TcpListener? l = null;
             while (true)
             {
-                try { l = new TcpListener(_alias, ports); l.Start(); break; }
+                try { l = new TcpListener(_alias, port); l.Start(); break; }
                 catch (Exception ex) { lastErr = ex.Message; l = null; }
                 if (DateTime.UtcNow >= deadline)
                 {
-                    _log?.Invoke($"ZGW-Alias: Listener {_alias}:{ports} NICHT gestartet ({lastErr})");
+                    _log?.Invoke($"ZGW-Alias: Listener {_alias}:{port} NICHT gestartet ({lastErr})");
                     Stop();
                     return false;
                 }
@@ -50,7 +50,7 @@ public sealed class ZgwAliasListener
             }
             _listeners.Add(l);
             var ct = _cts.Token;
-            _ = Task.Run(() => AcceptLoop(l, ports, ct));
+            _ = Task.Run(() => AcceptLoop(l, port, ct));
         }
         _log?.Invoke($"ZGW-Alias: E-Sys Gateway-URL jetzt {EsysUrl} (statt {_clientHost}; DoIP: Port 13400) -> Http-Update bindet auf die Client-ENET-IP");
         return true;
