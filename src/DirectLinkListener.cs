@@ -70,9 +70,8 @@ public sealed class DirectLinkListener
         {
             while (!ct.IsCancellationRequested)
             {
-                var client = await _listener!.AcceptTcpClientAsync(ct);
-                var esys = client; // Besitz an HandleAsync übergeben
-                _ = Task.Run(() => HandleAsync(esys, ct), ct);
+                var esys = await _listener!.AcceptTcpClientAsync(ct);
+                _ = Task.Run(() => HandleAsync(esys, ct), ct); // Besitz an HandleAsync übergeben
             }
         }
         catch (OperationCanceledException) { }
@@ -182,7 +181,7 @@ public static class DirectLinkTunnel
                 var answer = new byte[body.Length - 2];
                 Array.Copy(body, 2, answer, 0, answer.Length);
                 // "7F xx 78" = NRC 0x78 „Antwort folgt“; weiter warten auf die eigentliche Antwort.
-                if (answer.Length >= 3 && answer[0] == 0x7F && answer[2] == 0x78) continue;
+                if (answer.Length >= 3 && answer[0] == Kwp2000.NegativeResponse && answer[2] == 0x78) continue;
                 return answer;
             }
         }
