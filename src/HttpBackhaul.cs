@@ -49,14 +49,14 @@ public sealed class HttpBackhaul
         }
         catch (Exception ex)
         {
-            Log?.Invoke($"HTTP-Rueckkanal: Listener {enet}:{8888} nicht startbar ({ex.Message})");
+            Log?.Invoke($"HTTP-Rueckkanal: Listener {enet}:8888 nicht startbar ({ex.Message})");
             _listener = null;
             return false;
         }
         Bound = enet;
         _cts = new CancellationTokenSource();
         _ = Task.Run(() => AcceptLoop(_cts.Token));
-        Log?.Invoke($"HTTP-Rueckkanal: bereit auf {enet}:{8888} (E-Sys Http-Update)");
+        Log?.Invoke($"HTTP-Rueckkanal: bereit auf {enet}:8888 (E-Sys Http-Update)");
         return true;
     }
 
@@ -89,7 +89,7 @@ public sealed class HttpBackhaul
         int id = Interlocked.Increment(ref _seq);
         var pending = new Pending { Ecu = ecu };
         _pending[id] = pending;
-        Log?.Invoke($"HTTP-Rueckkanal: ECU {from} verbindet auf :{8888} (#{id}) -> warte auf Operator");
+        Log?.Invoke($"HTTP-Rueckkanal: ECU {from} verbindet auf :8888 (#{id}) -> warte auf Operator");
         try { ecu.NoDelay = true; } catch { }
 
         OnConnect?.Invoke(id, from!);

@@ -56,10 +56,10 @@ public static class HttpJoinOperator
             var jettyTask = ecu.ConnectAsync(jetty, 8888);
             if (await Task.WhenAny(jettyTask, Task.Delay(5000, ct)) != jettyTask || !ecu.Connected)
             {
-                log?.Invoke($"HTTP-Rueckkanal #{id}: E-Sys Http-Server {jetty}:{8888} nicht erreichbar (Http-Update in E-Sys aktiv? Firewall fuer E-Sys/Java?)");
+                log?.Invoke($"HTTP-Rueckkanal #{id}: E-Sys Http-Server {jetty}:8888 nicht erreichbar (Http-Update in E-Sys aktiv? Firewall fuer E-Sys/Java?)");
                 return;
             }
-            log?.Invoke($"HTTP-Rueckkanal #{id}: ECU <-> Jetty {jetty}:{8888} offen{bind}");
+            log?.Invoke($"HTTP-Rueckkanal #{id}: ECU <-> Jetty {jetty}:8888 offen{bind}");
 
             using (ls = ecu.GetStream())
             {
