@@ -108,7 +108,7 @@ public sealed class HttpBackhaul
             op = pending.Join.Task.Result;
             Interlocked.Increment(ref _active);
             Log?.Invoke($"HTTP-Rueckkanal #{id}: Operator da, Transfer ECU {from} <-> Jetty laeuft");
-            using var _0 = op;
+            using var ownedOp = op;
             using var es = ecu.GetStream();
             using var os = op.GetStream();
             var up = Task.Run(async () =>
