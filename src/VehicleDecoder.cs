@@ -86,13 +86,13 @@ public static class VehicleDecoder
         var typ = Typschluessel(vin);
         var (code, name) = LookupModel(typ);
         var stufen = ParseIStufen(after100b);
-        string prev = "—", prod = "—", prodIstufe = "—";
+        string baudatum = "—", istufeWerk = "—", istufe = "—";
         if (stufen.Count > 0)
         {
             var oldest = stufen.MinBy(s => s.Key)!;
             var newest = stufen.MaxBy(s => s.Key)!;
-            prev = oldest.MonthYear; prod = oldest.Text; prodIstufe = newest.Text;
+            baudatum = oldest.MonthYear; istufeWerk = oldest.Text; istufe = newest.Text;
         }
-        return new VehicleInfo(vin, typ, code, name, prev, prod, prodIstufe);
+        return new VehicleInfo(vin, typ, code, name, baudatum, istufeWerk, istufe);
     }
 }
