@@ -71,11 +71,11 @@ public static class VehicleDecoder
         var stufen = new List<IStufe>();
         for (int i = 0; i + 8 <= after100b.Length; i += 8)
         {
-            var prfx = after100b.AsSpan(i, 4);
-            bool prefixOk = char.IsLetter((char)prfx[0]) && prfx[1] >= 32 && prfx[1] < 127 && prfx[2] >= 32 && prfx[2] < 127 && prfx[3] >= 32 && prfx[3] < 127;
+            var prefix = after100b.AsSpan(i, 4);
+            bool prefixOk = char.IsLetter((char)prefix[0]) && prefix[1] >= 32 && prefix[1] < 127 && prefix[2] >= 32 && prefix[2] < 127 && prefix[3] >= 32 && prefix[3] < 127;
             int year = after100b[i + 4], month = after100b[i + 5], serial = (after100b[i + 6] << 8) | after100b[i + 7];
             if (!prefixOk || month is < 1 or > 12 || year > 99) break;
-            stufen.Add(new IStufe(Encoding.ASCII.GetString(prfx), year, month, serial));
+            stufen.Add(new IStufe(Encoding.ASCII.GetString(prefix), year, month, serial));
         }
         return stufen;
     }
